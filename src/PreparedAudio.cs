@@ -1,0 +1,6 @@
+using System.Net.Http;
+using NAudio.Wave;
+
+namespace FenvaTra;
+
+sealed record PreparedAudio(string Path, IReadOnlyList<double> Peaks);
