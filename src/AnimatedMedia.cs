@@ -317,7 +317,10 @@ public sealed partial class AnimatedMedia : Image
                     }
                     else if (completed.IsCompletedSuccessfully
                         && CacheEpochs.GetValueOrDefault(uri.AbsoluteUri) == epoch)
+                    {
                         FailedLoads.Remove(uri.AbsoluteUri);
+                        RememberDecoded(key, completed.Result);
+                    }
                 }
             }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously,
                TaskScheduler.Default);
@@ -379,6 +382,7 @@ public sealed partial class AnimatedMedia : Image
 
     private static async Task<byte[]> DownloadBytesAsync(Uri uri)
     {
+        if (uri.IsFile) return await File.ReadAllBytesAsync(uri.LocalPath).ConfigureAwait(false);
         var watch = Stopwatch.StartNew();
         Trace(uri, "origin-start", watch);
         using HttpResponseMessage response = await Client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
@@ -969,13 +973,20 @@ public sealed partial class AnimatedMedia : Image
             drawingContext.DrawText(label, new Point(8, Math.Max(4, (ActualHeight - label.Height) / 2)));
             return;
         }
-        if (!_isLoading || ActualWidth <= 2 || ActualHeight <= 2) return;
-        double diameter = Math.Min(24, Math.Min(ActualWidth, ActualHeight));
-        var center = new Point(ActualWidth / 2, ActualHeight / 2);
+        if (!_isLoading) return;
+        DrawLoadingRing(drawingContext, ActualWidth, ActualHeight, _loadingAngle);
+    }
+
+    /// <summary>The loading ring, shared with LoadingSpinner.</summary>
+    internal static void DrawLoadingRing(DrawingContext drawingContext, double width, double height, double angle)
+    {
+        if (width <= 2 || height <= 2) return;
+        double diameter = Math.Min(24, Math.Min(width, height));
+        var center = new Point(width / 2, height / 2);
         double radius = Math.Max(2, diameter / 2 - 2);
         drawingContext.DrawEllipse(null, LoadingTrackPen, center, radius, radius);
-        double start = (_loadingAngle - 90) * Math.PI / 180;
-        double end = (_loadingAngle + 150) * Math.PI / 180;
+        double start = (angle - 90) * Math.PI / 180;
+        double end = (angle + 150) * Math.PI / 180;
         var first = new Point(center.X + Math.Cos(start) * radius, center.Y + Math.Sin(start) * radius);
         var last = new Point(center.X + Math.Cos(end) * radius, center.Y + Math.Sin(end) * radius);
         var arc = new PathFigure { StartPoint = first };

@@ -103,7 +103,9 @@ sealed class CommunityThumbnailView : Grid
             buffer.Write(bytesBuffer, 0, count);
         }
         bytes = buffer.ToArray();
-        return Decode(bytes);
+        var decoded = Decode(bytes);
+        await ThumbnailCache.StoreAsync(url, bytes);
+        return decoded;
     }
 
     internal static BitmapSource Decode(byte[] bytes)

@@ -31,7 +31,7 @@ internal static class EmojiPicker
     };
     private static readonly Lazy<Task<IReadOnlyList<EmojiChoice>>> UnicodeChoices = new(() => LoadUnicodeChoices());
     private static readonly IReadOnlyList<EmojiChoice> CustomChoices = CustomEmojiCatalog.Entries
-        .Select(item => new EmojiChoice(item.Value, item.Name, null, item.Path))
+        .Select(item => new EmojiChoice(item.Token, item.Label, null, item.Source))
         .ToList();
 
     /// <summary>

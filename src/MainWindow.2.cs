@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             using var document = await _api.PostAsync("register_peer", form, _lifetime.Token);
             CapturePeerToken(document.RootElement);
             OpenRoom(host.RoomName, true, Number64(document.RootElement, "room_last_message_id", 0));
-            await PollAsync(includeMessages: true);
+            await PollAsync(force: true);
         }
         catch (Exception exception)
         {

@@ -661,7 +661,7 @@ public partial class MainWindow
                 player.ClientId,
                 player.EffectiveName,
                 player.AvatarUrl,
-                focus: true);
+                activate: true);
         }
     }
 

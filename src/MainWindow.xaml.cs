@@ -308,7 +308,7 @@ public partial class MainWindow : Window
             _lastMessageId = Math.Max(_lastMessageId, lastValue.GetInt64());
         // Every trimmed row leaves the id set and marks older history as available, so paging can
         // bring it back.
-        foreach (var old in OptimisticChat.TrimSent(_state.Shoutbox, GeneralMessageWindowLimit, first: false))
+        foreach (var old in OptimisticChat.TrimSent(_state.Shoutbox, GeneralMessageWindowLimit, fromEnd: false))
         {
             _messageIds.Remove(old.Id);
             removedHistory = true;
@@ -431,7 +431,7 @@ public partial class MainWindow : Window
             }
             // Trimming after an append can drop loaded rows, so older history is marked available
             // again.
-            foreach (var removed in OptimisticChat.TrimSent(_state.Shoutbox, GeneralMessageWindowLimit, first: false))
+            foreach (var removed in OptimisticChat.TrimSent(_state.Shoutbox, GeneralMessageWindowLimit, fromEnd: false))
             {
                 _messageIds.Remove(removed.Id);
                 _hasMoreGeneralHistory = true;
@@ -717,9 +717,9 @@ public partial class MainWindow : Window
         ChatScroll.ScrollToBottom(ShoutboxList);
         try
         {
-            // forceToGeneral routes the GIF to General Chat, and success plays the notification.
+            // global routes the GIF to General Chat, and success plays the notification.
             await OptimisticChat.SendAsync(_state.Shoutbox, optimistic,
-                nonce => _api.SendGifAsync(gif, forceToGeneral: true, _lifetime.Token, nonce),
+                nonce => _api.SendGifAsync(gif, global: true, _lifetime.Token, nonce),
                 PlayNotification);
             await PollAsync(force: true);
         }

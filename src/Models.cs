@@ -423,3 +423,7 @@ public sealed class LobbyState : ObservableModel
         for (var m = 1; m <= 24; m++) RoomSlots.Add(new RoomCardSlot(m));
     }
 }
+
+public enum ChatSendState { Pending, Sent, Failed }
+
+public enum RoomEventKind { None, Joined, Left, NicknameChanged, GameStarted, GameEnded, Presence }

@@ -94,3 +94,5 @@ public sealed class NativeTransport : IDisposable
         public nint UserData;
     }
 }
+
+public enum TransportState { Idle, Starting, Running, Stopped, Failed }

@@ -55,3 +55,5 @@ public sealed class RoomGameLifecycle
             : $"{span.Minutes}m {span.Seconds:00}s";
     }
 }
+
+public enum RoomGameEventKind { Started, Ended }
