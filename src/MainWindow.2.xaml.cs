@@ -287,7 +287,7 @@ public partial class MainWindow
             "Game path required",
             MessageBoxButton.OK,
             MessageBoxImage.Warning);
-        OpenSettingsWindow("Games");
+        OpenSettingsWindow("Game");
         return false;
     }
 
@@ -653,7 +653,7 @@ public partial class MainWindow
     private void PlayerItem_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         // Needs a double click, and never opens a private message to the user's own client id.
-        if (e.ClickCount == 2 && ContextPlayer(sender) is { } player &&
+        if (e.ClickCount == 2 && (sender as FrameworkElement)?.DataContext is PlayerItem player &&
             player.ClientId != _settings.ClientId)
         {
             PrivateMessageWindows.Open(
@@ -670,7 +670,7 @@ public partial class MainWindow
     /// </summary>
     private void Settings_Click(object sender, RoutedEventArgs e)
     {
-        string tab = (sender as MenuItem)?.Tag?.ToString() ?? "Games";
+        string tab = (sender as MenuItem)?.Tag?.ToString() ?? "Game";
         OpenSettingsWindow(tab);
     }
 
