@@ -16,12 +16,7 @@ public sealed partial class AnimatedMedia
             if (!File.Exists(path)) return false;
             var poster = CreateFrozenPoster(path);
             lock (CacheLock) RememberPoster(uri, poster);
-            _frames = [poster];
-            _delays = Array.Empty<TimeSpan>();
-            Source = poster;
-            _displayedUrl = uri.AbsoluteUri;
-            Visibility = Visibility.Visible;
-            return true;
+            return TryApplyCached(out _);
         }
         catch (Exception exception)
         {
