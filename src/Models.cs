@@ -228,7 +228,7 @@ public sealed class ChatItem : ObservableModel
     public double GeneralMediaMaxHeight => IsGif ? 166 : 208;
     public Brush UsernameBrush { get => _usernameBrush; set => Set(ref _usernameBrush, value, nameof(UsernameBrush)); }
     public Brush MessageBrush { get => _messageBrush; set => Set(ref _messageBrush, value, nameof(MessageBrush)); }
-    public string TimeText => ChatTimestampFormatter.Format(Timestamp);
+    public string TimeText => ChatTimestampFormatter.Format(Timestamp, format: TimeFormat);
     public string TimeFormat { get; init; } = "24-hour";
     public bool IsOwnMessage { get; init; }
     public RoomEventKind EventKind { get; init; } = RoomEventKind.None;
