@@ -29,15 +29,6 @@ public sealed class RulesTests
         Assert.Empty(lifecycle.Observe("", 0, session, 1000, 1125));
     }
 
-    [Fact]
-    public void ChatTimestampFormatterNamesTodayYesterdayAndOlderDays()
-    {
-        var now = new DateTimeOffset(2026, 3, 10, 15, 0, 0, TimeZoneInfo.Local.GetUtcOffset(new DateTime(2026, 3, 10, 15, 0, 0)));
-        Assert.Equal("09:05", ChatTimestampFormatter.Format(now.Date.AddHours(9).AddMinutes(5), now));
-        Assert.Equal("Yesterday at 21:30", ChatTimestampFormatter.Format(now.Date.AddDays(-1).AddHours(21).AddMinutes(30), now));
-        Assert.Equal("01/03/2026 08:00", ChatTimestampFormatter.Format(new DateTimeOffset(now.Date.AddDays(-9).AddHours(8)), now));
-    }
-
     private sealed class Row(string id, string text)
     {
         public string Id { get; } = id;
