@@ -166,7 +166,8 @@ public partial class RoomWindow : Window
                     : $"The game ended after {RoomGameLifecycle.FormatDuration(game.DurationSeconds)}.");
         var session = RoomRules.Text(root, "game_session");
         if (_launches.Observe(session) && !first && (_isHost || _ready))
-            _ = StartGameAsync(session, RoomRules.Text(root, "session_guid"), RoomRules.Text(root, "transport_secret"));
+            _ = StartGameAsync(session, RoomRules.Text(root, "session_guid"), RoomRules.Text(root, "transport_secret"),
+                own.ClientId ?? _settings.ClientId, own.Name ?? _settings.Username);
         UpdateHeader();
     }
 
@@ -279,16 +280,22 @@ public partial class RoomWindow : Window
         LaunchButton.IsEnabled = !_launching && _gameSession.Length == 0;
     }
 
-    /// <summary>register_peer with this client's name; the room, host and ready values as given.</summary>
+    /// <summary>
+    /// register_peer with this client's name and the given room, host and ready values; in a room
+    /// also its maximum and id, as the lobby's join sends them.
+    /// </summary>
     private async Task RegisterAsync(string room, bool host, bool ready)
     {
         var request = _api.PeerAuth();
         request["username"] = _settings.Username;
         request["room"] = room;
         request["is_host"] = host ? "1" : "0";
-        request["max_players"] = _maxPlayers.ToString();
         request["is_ready"] = ready ? "1" : "0";
-        if (room == _roomName && _roomId.Length == 32) request["room_id"] = _roomId;
+        if (room != "Lobby")
+        {
+            request["max_players"] = _maxPlayers.ToString();
+            if (_roomId.Length == 32) request["room_id"] = _roomId;
+        }
         using var _ = await _api.PostAsync("register_peer", request, _lifetime.Token);
     }
 
@@ -372,7 +379,7 @@ public partial class RoomWindow : Window
     /// _gameSession holds the session from the first line until the transport stops, so Launch
     /// stays disabled; a missing or failing transport DLL ends here as a status line.
     /// </summary>
-    private async Task StartGameAsync(string session, string sessionGuid, string secret)
+    private async Task StartGameAsync(string session, string sessionGuid, string secret, string clientId, string playerName)
     {
         _gameSession = session;
         UpdateHeader();
@@ -388,7 +395,7 @@ public partial class RoomWindow : Window
             var relay = await ChooseRelayAsync() ?? throw new ApiException("No relay is available for the game.");
             _transport ??= CreateTransport();
             if (_transport.Start(_isHost, relay.Host, (ushort)relay.Port, session, sessionGuid, secret,
-                    _settings.ClientId, _settings.Username, _settings.GamePath) != 0)
+                    clientId, playerName, _settings.GamePath) != 0)
             {
                 StatusText.Text = _transport.LastError;
                 _gameSession = "";
@@ -620,6 +627,9 @@ public partial class RoomWindow : Window
         }
         finally { _sending = false; }
     }
+
+    private void ChatList_PreviewMouseWheel(object sender, MouseWheelEventArgs e) =>
+        e.Handled = ChatScroll.ScrollByWheel(ChatList, e.Delta);
 
     private void ChatMedia_LoadCompleted(bool success)
     {
