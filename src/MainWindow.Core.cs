@@ -438,21 +438,21 @@ public partial class MainWindow
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool GetMonitorInfo(IntPtr monitor, ref MonitorInfo info);
 
-    internal static string Text(JsonElement element, string name, string fallback = "") =>
+    private static string Text(JsonElement element, string name, string fallback = "") =>
         element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? fallback : fallback;
 
-    internal static int Number(JsonElement element, string name, int fallback = 0) =>
+    private static int Number(JsonElement element, string name, int fallback = 0) =>
         element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var number) ? number : fallback;
 
-    internal static long Number64(JsonElement element, string name, long fallback = 0) =>
+    private static long Number64(JsonElement element, string name, long fallback = 0) =>
         element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number) ? number : fallback;
 
     /// <summary>
     /// A number clamped to 0..1; a missing or non-numeric value gives the centre, 0.5.
     /// </summary>
-    internal static double Fraction(JsonElement element, string name) =>
+    private static double Fraction(JsonElement element, string name) =>
         element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var number) ? Math.Clamp(number, 0, 1) : 0.5;
 
-    internal static bool Bool(JsonElement element, string name) =>
+    private static bool Bool(JsonElement element, string name) =>
         element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.True;
 }
