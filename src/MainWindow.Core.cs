@@ -95,10 +95,12 @@ public partial class MainWindow
         InitializeComponent();
         DataContext = _state;
         WindowTheme.ApplyDarkCaption(this);
-        ShellIdentity.Attach(this, true);
+        // Subscribed before ShellIdentity.Attach, which creates the handle and so raises
+        // SourceInitialized at once.
+        SourceInitialized += (_, _) => HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(WindowHook);
         WindowSizePersistence.Attach(this, settings, "Main");
-        // Offline mode and an unusable service URL both leave _api null; every request path
-        // checks for that.
+        ShellIdentity.Attach(this, true);
+        // Offline mode and an unusable service URL both leave _api null: no request is sent.
         if (App.IsOffline)
         {
             SetError("Offline mode: no server connection.");
@@ -140,7 +142,6 @@ public partial class MainWindow
             }
         };
         VoiceAudio.Volume = settings.VoicePlaybackVolume / 100.0;
-        SourceInitialized += (_, _) => HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(WindowHook);
         Loaded += MainWindow_Loaded;
         StateChanged += (_, _) =>
         {
