@@ -165,12 +165,12 @@ public partial class MainWindow
     {
         if (!_settings.OnboardingCompleted)
             new OnboardingWindow(_settings) { Owner = this }.ShowDialog();
-        if (Content is Panel root)
+        if (Content is Grid root)
         {
             // The confetti canvas spans the whole window above everything and takes no input.
             var overlay = new Canvas { IsHitTestVisible = false };
-            Grid.SetRowSpan(overlay, Math.Max(1, (root as Grid)?.RowDefinitions.Count ?? 1));
-            Grid.SetColumnSpan(overlay, Math.Max(1, (root as Grid)?.ColumnDefinitions.Count ?? 1));
+            Grid.SetRowSpan(overlay, Math.Max(1, root.RowDefinitions.Count));
+            Grid.SetColumnSpan(overlay, Math.Max(1, root.ColumnDefinitions.Count));
             Panel.SetZIndex(overlay, int.MaxValue);
             root.Children.Add(overlay);
             BirthdayCelebration.TryStart(overlay, _settings);
@@ -202,14 +202,19 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Polls every three seconds until the token is cancelled; PollAsync reports its own errors.
+    /// Polls every three seconds until the token is cancelled, registering again first while no
+    /// peer token is held (a failed registration at start); both report their own errors.
     /// </summary>
     private async Task PollLoopAsync(CancellationToken token)
     {
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(3));
         try
         {
-            while (await timer.WaitForNextTickAsync(token)) await PollAsync();
+            while (await timer.WaitForNextTickAsync(token))
+            {
+                if (_settings.PeerToken.Length != 64) await RegisterLobbyAsync(false);
+                await PollAsync();
+            }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
     }
