@@ -291,7 +291,7 @@ public partial class MainWindow
                 rooms.Add(new RoomItem
                 {
                     RoomId = Text(room, "room_id"),
-                    Name = Text(room, "name"),
+                    Name = Text(room, "room"),
                     Host = Text(room, "host"),
                     Description = Text(room, "description"),
                     PlayerCount = Number(room, "player_count"),
