@@ -50,7 +50,7 @@ public partial class App : Application
                 Shutdown(RuntimeVerification.Run());
                 return;
             }
-            SetCurrentProcessExplicitAppUserModelID("MechCommanderOnline.Launcher");
+            SetCurrentProcessExplicitAppUserModelID(ShellIdentity.AppId);
             if (TryHandleInstallerCompletion(e.Args)) return;
             if (e.Args.Length == 2 && e.Args[0].Equals("--register-game", StringComparison.OrdinalIgnoreCase))
             {
@@ -165,32 +165,4 @@ static class DesktopShortcutService
         }
         catch (Exception ex) { CrashReporter.Write("DesktopShortcut", ex); }
     }
-}
-
-[System.Runtime.InteropServices.ComImport, System.Runtime.InteropServices.Guid("00021401-0000-0000-C000-000000000046")]
-internal class ShellLink;
-
-[System.Runtime.InteropServices.ComImport]
-[System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
-[System.Runtime.InteropServices.Guid("000214F9-0000-0000-C000-000000000046")]
-internal interface IShellLinkW
-{
-    void GetPath([System.Runtime.InteropServices.Out, System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] System.Text.StringBuilder file, int count, nint findData, uint flags);
-    void GetIDList(out nint idList);
-    void SetIDList(nint idList);
-    void GetDescription([System.Runtime.InteropServices.Out, System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] System.Text.StringBuilder name, int count);
-    void SetDescription([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] string description);
-    void GetWorkingDirectory([System.Runtime.InteropServices.Out, System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] System.Text.StringBuilder directory, int count);
-    void SetWorkingDirectory([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] string directory);
-    void GetArguments([System.Runtime.InteropServices.Out, System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] System.Text.StringBuilder arguments, int count);
-    void SetArguments([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] string arguments);
-    void GetHotkey(out short hotkey);
-    void SetHotkey(short hotkey);
-    void GetShowCmd(out int showCommand);
-    void SetShowCmd(int showCommand);
-    void GetIconLocation([System.Runtime.InteropServices.Out, System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] System.Text.StringBuilder iconPath, int count, out int iconIndex);
-    void SetIconLocation([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] string iconPath, int index);
-    void SetRelativePath([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] string path, uint reserved);
-    void Resolve(nint window, uint flags);
-    void SetPath([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] string path);
 }
