@@ -273,7 +273,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Returns false after warning and opening Settings on the Games tab, so callers simply stop.
+    /// Returns false after warning and opening Settings on the Game tab, so callers simply stop.
     /// </summary>
     private bool EnsureGamePath()
     {
@@ -283,7 +283,7 @@ public partial class MainWindow
         }
         AppDialog.Show(
             this,
-            "Choose a valid CALTATRA.EXE or MC.EXE in Settings > Games before hosting or joining.",
+            "Choose a valid CALTATRA.EXE or MC.EXE in Settings > Game before hosting or joining.",
             "Game path required",
             MessageBoxButton.OK,
             MessageBoxImage.Warning);
@@ -666,7 +666,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// A sender that is not a MenuItem, or has no Tag, opens the Games tab.
+    /// A sender that is not a MenuItem, or has no Tag, opens the Game tab.
     /// </summary>
     private void Settings_Click(object sender, RoutedEventArgs e)
     {
