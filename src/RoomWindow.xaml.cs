@@ -327,7 +327,8 @@ public partial class RoomWindow : Window
         try { await RegisterAsync("Lobby", false, false); }
         catch (Exception ex) { DiagnosticLog.Write("room", "Leaving the room failed: " + ex.Message); }
         PlaySound("room_exit");
-        Close();
+        // Posted: should the leave finish at once, this still runs inside Closing, where Close throws.
+        _ = Dispatcher.BeginInvoke(Close);
     }
 
     private async void EditRoom_Click(object sender, RoutedEventArgs e)
