@@ -236,7 +236,7 @@ public partial class MainWindow
             using var registration = await _api.PostAsync("register_peer", form, _lifetime.Token);
             CapturePeerToken(registration.RootElement);
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
         catch (BannedException ban) { BanNotice.ShowAndExit(this, ban); }
         catch (Exception exception)
         {
@@ -272,7 +272,7 @@ public partial class MainWindow
             UpdateRoomActions();
             SetConnected("Online");
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
         catch (BannedException ban) { BanNotice.ShowAndExit(this, ban); }
         catch (Exception exception) { SetError(exception.Message); }
         finally { _pollGate.Release(); }

@@ -119,7 +119,7 @@ public partial class RoomWindow : Window
             using var chat = await _api.GetAsync("get_shoutbox", query, _lifetime.Token);
             ApplyMessages(chat.RootElement);
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
         catch (Exception ex) { StatusText.Text = ex.Message; }
         finally { _pollGate.Release(); }
     }
