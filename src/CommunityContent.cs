@@ -83,7 +83,7 @@ internal sealed class CommunityContent(LauncherSettings settings, HttpClient? ht
         if (!HasValidGamePath) throw new InvalidOperationException("Choose your game executable first.");
         var game = GameFolder;
         var targets = package.Files.Select(file => TargetPath(game, file)).ToList();
-        var staging = Path.Combine(LauncherSettings.DataDirectory, "temp", "community-" + Guid.NewGuid().ToString("N"));
+        var staging = Path.Combine(AppInfo.PrivateTempDirectory, "community-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(staging);
         try
         {
