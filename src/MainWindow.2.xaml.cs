@@ -257,6 +257,9 @@ public partial class MainWindow
             _roomHost = false;
             _activeRoomName = "";
             _activeRoomId = "";
+            // The room just left is not recovered by a Host click before the next poll tells otherwise.
+            _serverRoomName = "Lobby";
+            _serverRoomId = "";
             UpdateRoomActions();
             _ = PollAsync();
         };

@@ -180,7 +180,7 @@ public partial class MainWindow
         InitialUiReady?.Invoke();
         _ = PollLoopAsync(_lifetime.Token);
         _ = PingLoopAsync(_lifetime.Token);
-        if (_settings.AutomaticallyCheckForUpdates) _ = CheckForUpdatesAsync();
+        if (_settings.AutomaticallyCheckForUpdates && !App.IsOffline) _ = CheckForUpdatesAsync();
     }
 
     private void MainWindow_Closed(object? sender, EventArgs e)
@@ -352,6 +352,12 @@ public partial class MainWindow
         _serverRoomName = hasPeer ? Text(peer, "room", "Lobby") : "Lobby";
         _serverRoomId = hasPeer ? Text(peer, "room_id") : "";
         _serverRoomHost = hasPeer && Bool(peer, "is_host");
+        // The server's room for this client follows a rename by the host while the room window is open.
+        if (_roomWindow is not null && !_serverRoomName.Equals("Lobby", StringComparison.OrdinalIgnoreCase))
+        {
+            _activeRoomName = _serverRoomName;
+            if (_serverRoomId.Length == 32) _activeRoomId = _serverRoomId;
+        }
         UpdatePlayerSectionState();
     }
 

@@ -33,7 +33,7 @@ public partial class RoomWindow : Window
     private bool _isHost;
     private bool _ready = true;
     private long _lastMessageId;
-    private bool _sending, _launching, _left;
+    private bool _sending, _launching, _leaving, _left;
     private string? _pendingMediaPath;
     private PendingMediaUpload? _pendingUpload;
     private VoiceRecorderOverlay? _voiceOverlay;
@@ -317,16 +317,19 @@ public partial class RoomWindow : Window
 
     /// <summary>
     /// Every close (Leave, the caption button, the lobby's room card) first moves the peer back to
-    /// the Lobby; a failure is logged and the window closes anyway.
+    /// the Lobby; a failure is logged and the window closes anyway. Every close while the leave is
+    /// pending is cancelled, so that none aborts it; only the close posted after it goes through.
     /// </summary>
     private async void Room_Closing(object? sender, CancelEventArgs e)
     {
         if (_left) return;
         e.Cancel = true;
-        _left = true;
+        if (_leaving) return;
+        _leaving = true;
         try { await RegisterAsync("Lobby", false, false); }
         catch (Exception ex) { DiagnosticLog.Write("room", "Leaving the room failed: " + ex.Message); }
         PlaySound("room_exit");
+        _left = true;
         // Posted: should the leave finish at once, this still runs inside Closing, where Close throws.
         _ = Dispatcher.BeginInvoke(Close);
     }
