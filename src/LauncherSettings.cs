@@ -101,7 +101,9 @@ public sealed class LauncherSettings
         settings ??= new LauncherSettings();
         if (settings.ClientId.Length != 32 || !settings.ClientId.All(Uri.IsHexDigit))
             settings.ClientId = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
-        if (!Uri.TryCreate(settings.ApiUrl, UriKind.Absolute, out var api) || api.Scheme != Uri.UriSchemeHttps)
+        // Plain HTTP is kept only on a loopback host (local development), as ApiClient accepts it.
+        if (!Uri.TryCreate(settings.ApiUrl, UriKind.Absolute, out var api) ||
+            api.Scheme != Uri.UriSchemeHttps && (api.Scheme != Uri.UriSchemeHttp || !api.IsLoopback))
             settings.ApiUrl = AppInfo.DefaultApiUrl;
         settings.LocalNicknames = new(settings.LocalNicknames ?? new(), StringComparer.OrdinalIgnoreCase);
         settings.WindowSizes = new(settings.WindowSizes ?? new(), StringComparer.OrdinalIgnoreCase);

@@ -85,7 +85,7 @@ public partial class MainWindow
                 var query=_api.PeerAuth(); query["target_client_id"]=p.ClientId;
                 using JsonDocument doc=await _api.GetAsync("social_get_profile", query, _lifetime.Token);
                 // A missing "profile" property throws and is shown by SetError.
-                new UserProfileWindow(_settings, p, doc.RootElement.GetProperty("profile")).Show();
+                new UserProfileWindow(_settings, p, doc.RootElement.GetProperty("profile")) { Owner = this }.Show();
             }
             catch(Exception ex) { SetError(ex.Message); }
             return;

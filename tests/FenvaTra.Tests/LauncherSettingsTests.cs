@@ -40,9 +40,12 @@ public sealed class LauncherSettingsTests : DataDirectoryTest
     }
 
     [Fact]
-    public void NonHttpsApiUrlLoadsAsDefault()
+    public void HttpApiUrlIsKeptOnlyOnLoopback()
     {
         var settings = LauncherSettings.Load();
+        settings.ApiUrl = "http://127.0.0.1:8080/chat_api.php";
+        settings.Save();
+        Assert.Equal("http://127.0.0.1:8080/chat_api.php", LauncherSettings.Load().ApiUrl);
         settings.ApiUrl = "http://chat.invalid/chat_api.php";
         settings.Save();
         Assert.Equal(AppInfo.DefaultApiUrl, LauncherSettings.Load().ApiUrl);
