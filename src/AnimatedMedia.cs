@@ -319,7 +319,7 @@ public sealed partial class AnimatedMedia : Image
                         && CacheEpochs.GetValueOrDefault(uri.AbsoluteUri) == epoch)
                     {
                         FailedLoads.Remove(uri.AbsoluteUri);
-                        RememberDecoded(key, completed.Result);
+                        if (!uri.IsFile) RememberDecoded(key, completed.Result);
                     }
                 }
             }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously,
@@ -331,6 +331,7 @@ public sealed partial class AnimatedMedia : Image
     private static async Task<DecodedMedia> DownloadAndDecodeAsync(Uri uri,
         int decodePixelWidth, int epoch, bool retriedDisk = false)
     {
+        if (uri.IsFile) return await DecodeSharedAsync(await File.ReadAllBytesAsync(uri.LocalPath).ConfigureAwait(false), decodePixelWidth).ConfigureAwait(false);
         string path = DiskPathFor(uri);
         if (File.Exists(path))
         {
@@ -382,7 +383,6 @@ public sealed partial class AnimatedMedia : Image
 
     private static async Task<byte[]> DownloadBytesAsync(Uri uri)
     {
-        if (uri.IsFile) return await File.ReadAllBytesAsync(uri.LocalPath).ConfigureAwait(false);
         var watch = Stopwatch.StartNew();
         Trace(uri, "origin-start", watch);
         using HttpResponseMessage response = await Client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);

@@ -261,7 +261,7 @@ public partial class MainWindow
             _serverRoomName = "Lobby";
             _serverRoomId = "";
             UpdateRoomActions();
-            _ = PollAsync();
+            _ = PollAsync(force: true);
         };
         window.Show();
         // The entry sound needs both sound switches, and is muted only when Do Not Disturb

@@ -104,13 +104,13 @@ public partial class MainWindow
         if (App.IsOffline)
         {
             SetError("Offline mode: no server connection.");
-            ChatLoadingSpinner.Visibility = Visibility.Collapsed;
         }
         else
         {
             try { _api = new ApiClient(settings); }
             catch (InvalidOperationException exception) { SetError(exception.Message); }
         }
+        if (_api is null) ChatLoadingSpinner.Visibility = Visibility.Collapsed;
         ApplySettingsToUi();
         ConfigureSidebarFilters();
         UpdateRoomActions();
@@ -363,11 +363,6 @@ public partial class MainWindow
 
     private void SyncSection(System.Collections.ObjectModel.ObservableCollection<PlayerItem> section, Func<PlayerItem, bool> belongs) =>
         CollectionReconciler.Sync(section, _state.OnlinePlayers.Where(belongs).ToList(), player => player.ClientId, (_, _) => { });
-
-    /// <summary>
-    /// Measures this client's ping under the name the ping loop calls; it never throws.
-    /// </summary>
-    private Task RefreshLobbyPingAsync() => MeasureOwnPingAsync();
 
     private void UpdatePlayerSectionState()
     {

@@ -195,7 +195,7 @@ public partial class MainWindow : Window
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(45));
         do
         {
-            await RefreshLobbyPingAsync();
+            await MeasureOwnPingAsync();
             // WaitForNextTickAsync returns false once the timer is disposed, and it throws when
             // the token is cancelled. The filter swallows only this token's cancellation.
             try { if (!await timer.WaitForNextTickAsync(token)) return; }

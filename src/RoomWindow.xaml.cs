@@ -369,7 +369,10 @@ public partial class RoomWindow : Window
         {
             if (!await GamePrerequisites.EnsureAsync(this, _settings, _lifetime.Token)) return;
             using var reply = await _api.PostAsync("launch_game", RoomQuery(), _lifetime.Token);
-            ApplyState(reply.RootElement);
+            // Under the poll gate, so that a poll answered before the launch is not applied after it.
+            await _pollGate.WaitAsync(_lifetime.Token);
+            try { ApplyState(reply.RootElement); }
+            finally { _pollGate.Release(); }
         }
         catch (Exception ex) { StatusText.Text = ex.Message; }
         finally
@@ -642,9 +645,6 @@ public partial class RoomWindow : Window
 
     /// <summary>Menu Tags are the lobby's NavigateFromRoom actions ("command" or "command:payload").</summary>
     private void Navigate_Click(object sender, RoutedEventArgs e) => _lobby.NavigateFromRoom((string)((MenuItem)sender).Tag);
-
-    private void EditProfile_Click(object sender, RoutedEventArgs e) =>
-        _lobby.EditOwnProfile(statusOnly: Equals(((MenuItem)sender).Tag, "status"));
 
     /// <summary>A double-click opens a private message, or the profile editor on the own row.</summary>
     private void PlayersList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
