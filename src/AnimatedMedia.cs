@@ -332,7 +332,7 @@ public sealed partial class AnimatedMedia : Image
         int decodePixelWidth, int epoch, bool retriedDisk = false)
     {
         if (uri.IsFile) return await DecodeSharedAsync(await File.ReadAllBytesAsync(uri.LocalPath).ConfigureAwait(false), decodePixelWidth).ConfigureAwait(false);
-        string path = DiskPathFor(uri);
+        string path = ExistingDiskPathFor(uri);
         if (File.Exists(path))
         {
             byte[] cached = await Task.Run(() => File.ReadAllBytes(path)).ConfigureAwait(false);
@@ -395,8 +395,11 @@ public sealed partial class AnimatedMedia : Image
         using var collected = new MemoryStream();
         var block = new byte[80 * 1024];
         int read;
-        while ((read = await network.ReadAsync(block).ConfigureAwait(false)) > 0)
+        // Client.Timeout ends with the headers; a body that stops arriving is cancelled here, as that timeout is.
+        using var stalled = new CancellationTokenSource(Client.Timeout);
+        while ((read = await network.ReadAsync(block, stalled.Token).ConfigureAwait(false)) > 0)
         {
+            stalled.CancelAfter(Client.Timeout);
             if (collected.Length + read > MaximumDownloadBytes)
                 throw new InvalidDataException("Media file is too large.");
             await collected.WriteAsync(block.AsMemory(0, read)).ConfigureAwait(false);

@@ -45,7 +45,7 @@ internal static class AudioMedia
             if (!Pending.TryGetValue(uri.AbsoluteUri, out task!))
             {
                 task = PrepareCoreAsync(uri);
-                Pending[uri.AbsoluteUri] = task;
+                if (!task.IsCompleted) Pending[uri.AbsoluteUri] = task;
                 _ = task.ContinueWith(completed => { _ = completed.Exception; },
                     CancellationToken.None,
                     TaskContinuationOptions.OnlyOnFaulted,
@@ -90,8 +90,11 @@ internal static class AudioMedia
                     {
                         var buffer = new byte[81_920];
                         int read;
-                        while ((read = await source.ReadAsync(buffer).ConfigureAwait(false)) > 0)
+                        // Client.Timeout ends with the headers; a body that stops arriving is cancelled here, as that timeout is.
+                        using var stalled = new CancellationTokenSource(Client.Timeout);
+                        while ((read = await source.ReadAsync(buffer, stalled.Token).ConfigureAwait(false)) > 0)
                         {
+                            stalled.CancelAfter(Client.Timeout);
                             if (destination.Length + read > MaximumBytes) throw new InvalidDataException("Audio attachment is too large.");
                             await destination.WriteAsync(buffer.AsMemory(0, read)).ConfigureAwait(false);
                         }

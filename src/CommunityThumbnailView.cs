@@ -97,8 +97,11 @@ sealed class CommunityThumbnailView : Grid
         using var buffer = new MemoryStream();
         var bytesBuffer = new byte[8192];
         int count;
-        while ((count = await stream.ReadAsync(bytesBuffer)) > 0)
+        // Client.Timeout ends with the headers; a body that stops arriving is cancelled here, as that timeout is.
+        using var stalled = new CancellationTokenSource(Client.Timeout);
+        while ((count = await stream.ReadAsync(bytesBuffer, stalled.Token)) > 0)
         {
+            stalled.CancelAfter(Client.Timeout);
             if (buffer.Length > MaximumBytes - count) throw new InvalidDataException("Preview exceeds the 4 MB limit.");
             buffer.Write(bytesBuffer, 0, count);
         }

@@ -12,6 +12,7 @@ public partial class GifPickerWindow : Window
     private readonly ObservableCollection<GifSearchItem> _items = [];
     private readonly CancellationTokenSource _lifetime = new();
     private int _page;
+    private int _searchGeneration;
     private IReadOnlyList<GifSearchItem> _allItems = [];
     public GifSearchItem? SelectedGif { get; private set; }
 
@@ -29,18 +30,22 @@ public partial class GifPickerWindow : Window
 
     private async Task LoadAsync()
     {
+        // Only the newest search shows its results, its error and the end of the spinner.
+        var generation = ++_searchGeneration;
         SearchSpinner.Visibility = Visibility.Visible;
         StatusText.Text = string.IsNullOrWhiteSpace(SearchBox.Text) ? "Loading trending GIFs…" : "Searching GIPHY…";
         try
         {
-            _allItems = await _api.SearchGifsAsync(SearchBox.Text, _lifetime.Token);
+            var items = await _api.SearchGifsAsync(SearchBox.Text, _lifetime.Token);
+            if (generation != _searchGeneration) return;
+            _allItems = items;
             _page = 0;
             ShowPage();
             StatusText.Text = _allItems.Count == 0 ? "No GIFs found." : $"{_allItems.Count} GIFs — click one to post it";
         }
         catch (OperationCanceledException) { }
-        catch (Exception exception) { StatusText.Text = exception.Message; }
-        finally { SearchSpinner.Visibility = Visibility.Collapsed; }
+        catch (Exception exception) { if (generation == _searchGeneration) StatusText.Text = exception.Message; }
+        finally { if (generation == _searchGeneration) SearchSpinner.Visibility = Visibility.Collapsed; }
     }
 
     private void ShowPage()

@@ -110,20 +110,21 @@ public partial class MainWindow : Window
             return;
         }
         if (RecoverExistingRoom()) return;
-        if (!EnsureGamePath() || !await GamePrerequisites.EnsureAsync(this, _settings, _lifetime.Token)) return;
 
-        // A room card passes its slot through Tag; any other sender uses "Room 1".
-        var roomName = (sender as FrameworkElement)?.Tag is RoomCardSlot slot ? slot.Name : "Room 1";
-        var host = new HostRoomWindow(roomName) { Owner = this };
-        // A cancelled or closed dialog yields false or null, and both abort hosting.
-        if (!host.ShowDialog().GetValueOrDefault()) return;
-
+        // Blocks further host or join clicks until finally clears the flag, whether the checks
+        // or the dialog end the click or registration succeeds or throws.
+        _joiningRoom = true;
+        UpdateRoomActions();
         try
         {
-            // Blocks further host or join clicks until finally clears the flag, whether
-            // registration succeeds or throws.
-            _joiningRoom = true;
-            UpdateRoomActions();
+            if (!EnsureGamePath() || !await GamePrerequisites.EnsureAsync(this, _settings, _lifetime.Token)) return;
+
+            // A room card passes its slot through Tag; any other sender uses "Room 1".
+            var roomName = (sender as FrameworkElement)?.Tag is RoomCardSlot slot ? slot.Name : "Room 1";
+            var host = new HostRoomWindow(roomName) { Owner = this };
+            // A cancelled or closed dialog yields false or null, and both abort hosting.
+            if (!host.ShowDialog().GetValueOrDefault()) return;
+
             var form = _api.PeerAuth();
             form["username"] = _settings.Username;
             form["room"] = host.RoomName;

@@ -39,22 +39,22 @@ public partial class MainWindow
         {
             return;
         }
-        if (!EnsureGamePath() ||
-            !await GamePrerequisites.EnsureAsync(this, _settings, _lifetime.Token))
-        {
-            return;
-        }
-        HostRoomWindow dialog = new("Room 1") { Owner = this };
-        if (dialog.ShowDialog() != true)
-        {
-            return;
-        }
+        // Set before the first await so a second click cannot start a parallel registration;
+        // the finally block always clears it, also after the early returns inside the try.
+        _joiningRoom = true;
+        UpdateRoomActions();
         try
         {
-            // Set before the first await so a second click cannot start a parallel registration;
-            // the finally block always clears it.
-            _joiningRoom = true;
-            UpdateRoomActions();
+            if (!EnsureGamePath() ||
+                !await GamePrerequisites.EnsureAsync(this, _settings, _lifetime.Token))
+            {
+                return;
+            }
+            HostRoomWindow dialog = new("Room 1") { Owner = this };
+            if (dialog.ShowDialog() != true)
+            {
+                return;
+            }
             // PeerAuth supplies the authentication fields, and the room fields are added to that
             // same dictionary.
             Dictionary<string, string> request = _api!.PeerAuth();

@@ -45,7 +45,7 @@ public sealed class ProfileEditorDialog : Window
         var cancel = new Button { Content = "Cancel", Width = 86, Margin = new Thickness(7, 0, 0, 0), IsCancel = true };
         // Profile media upload is asynchronous. Do not leave the
         // dialog closeable while work is in progress.
-        Closing += (_, e) => { if (!cancel.IsEnabled && UploadedAvatarUrl == null && UploadedBannerUrl == null) e.Cancel = true; };
+        Closing += (_, e) => { if (!cancel.IsEnabled && DialogResult != true) e.Cancel = true; };
         ok.Click += async (_, _) =>
         {
             if (PresenceStatus == "Live Streaming" && StreamUrl.Length == 0)

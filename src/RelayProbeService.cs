@@ -24,10 +24,10 @@ public static class RelayProbeService
             catch (OperationCanceledException) when (!token.IsCancellationRequested) { }
             catch (SocketException) { }
         }
-        timings.Sort();
+        var sorted = timings.Order().ToList();
         candidate.LossRatio = 1.0 - timings.Count / (double)samples;
-        candidate.MedianMs = Percentile(timings, 0.5);
-        candidate.P95Ms = Percentile(timings, 0.95);
+        candidate.MedianMs = Percentile(sorted, 0.5);
+        candidate.P95Ms = Percentile(sorted, 0.95);
         candidate.JitterMs = timings.Count < 2
             ? 0
             : timings.Zip(timings.Skip(1), (a, b) => Math.Abs(b - a)).Average();

@@ -82,6 +82,7 @@ internal static class RuntimeVerification
                 Stopwatch firstBind = Stopwatch.StartNew();
                 AnimatedMedia.WarmAsync(source.AbsoluteUri, item.Decode).GetAwaiter().GetResult();
                 long firstBindMilliseconds = firstBind.ElapsedMilliseconds;
+                firstBind.Restart();
                 AnimatedMedia presentation = new()
                 {
                     DecodePixelWidth = item.Decode,

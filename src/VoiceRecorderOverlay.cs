@@ -194,6 +194,7 @@ public sealed class VoiceRecorderOverlay : UserControl, IDisposable
         try { _input.StopRecording(); }
         catch (Exception ex)
         {
+            _stopping = false;
             _status.Text = ex.Message;
             _record.IsEnabled = true;
         }
