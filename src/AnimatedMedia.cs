@@ -354,7 +354,7 @@ public sealed partial class AnimatedMedia : Image
         }
         byte[] bytes = await SharedDownloadAsync(uri, epoch).ConfigureAwait(false);
         var media = await DecodeSharedAsync(bytes, decodePixelWidth).ConfigureAwait(false);
-        await PersistDecodedBytesAsync(uri, bytes, epoch).ConfigureAwait(false);
+        await PersistDownloadedBytesAsync(uri, bytes, epoch).ConfigureAwait(false);
         if (IsProfileAsset(uri))
             _ = PersistPosterAsync(uri, media.Frames[0], epoch);
         return media;
@@ -408,7 +408,7 @@ public sealed partial class AnimatedMedia : Image
         return collected.ToArray();
     }
 
-    private static async Task PersistDecodedBytesAsync(Uri uri, byte[] bytes, int epoch)
+    private static async Task PersistDownloadedBytesAsync(Uri uri, byte[] bytes, int epoch)
     {
         string path = DiskPathFor(uri);
         byte[] transactionId = Guid.NewGuid().ToByteArray();
@@ -582,12 +582,12 @@ public sealed partial class AnimatedMedia : Image
         CancellationToken cancellationToken)
     {
         var (fullWidth, fullHeight) = ValidateGifDimensions(decoder);
-        long maximumFrames = (24L * 1024 * 1024 - decoder.Frames.Count * 512L)
+        long maximumPixels = (24L * 1024 * 1024 - decoder.Frames.Count * 512L)
             / 4L;
-        if (maximumFrames < decoder.Frames.Count)
+        if (maximumPixels < decoder.Frames.Count)
             throw new InvalidDataException("GIF timing/bitmap metadata exceeds the safe animation-memory budget.");
         int decodedWidth = Math.Min(fullWidth, Math.Min(decodePixelWidth,
-            Math.Max(1, (int)Math.Floor(fullWidth * Math.Sqrt((double)maximumFrames
+            Math.Max(1, (int)Math.Floor(fullWidth * Math.Sqrt((double)maximumPixels
                 / ((long)fullWidth * fullHeight * decoder.Frames.Count))))));
         int originalWidth = fullWidth, originalHeight = fullHeight;
         double scale = (double)decodedWidth / originalWidth;

@@ -87,7 +87,7 @@ public partial class App : Application
                 EmojiPicker.WarmUpAsync();
                 UpdateService.CleanupOldDownloads();
                 ChatAttachment.CleanupTemporary();
-                CacheMaintenance.Clear();
+                CacheMaintenance.TrimToLimits();
             });
             MainWindow = mainWindow;
             mainWindow.Show();

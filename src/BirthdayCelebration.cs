@@ -59,7 +59,7 @@ internal static class BirthdayCelebration
         canvas.Children.Clear();
         canvas.UpdateLayout();
         var random = new Random();
-        var colors = new[] { "#FFC300", "#E43B24", "#5AAF6A", "#3B82A0", "#F5F5F5" }.Select(ColorFrom).ToArray();
+        var colors = new[] { "#FFC300", "#E43B24", "#5AAF6A", "#3B82A0", "#F5F5F5" }.Select(BrushFrom).ToArray();
         var width = Math.Max(800, canvas.ActualWidth);
         var height = Math.Max(600, canvas.ActualHeight);
         for (var index = 0; index < 90; index++)
@@ -82,7 +82,7 @@ internal static class BirthdayCelebration
         timer.Start();
     }
 
-    private static SolidColorBrush ColorFrom(string value)
+    private static SolidColorBrush BrushFrom(string value)
     {
         var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(value));
         brush.Freeze();

@@ -49,7 +49,7 @@ internal static class CacheMaintenance
         return deleted;
     }
 
-    public static void Clear()
+    public static void TrimToLimits()
     {
         string cache = Path.Combine(LauncherSettings.DataDirectory, "cache");
         try

@@ -3,7 +3,7 @@ using System.Windows.Controls;
 
 namespace FenvaTra;
 
-/// <summary>Reusable Four X chat composer. Main keeps chat callback logic while this owns its tools and input.</summary>
+/// <summary>Reusable Four X chat composer. The host window keeps the chat callback logic while this owns its tools and input.</summary>
 public partial class ChatComposer : UserControl
 {
     public ChatComposer()

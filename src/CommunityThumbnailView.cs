@@ -95,15 +95,15 @@ sealed class CommunityThumbnailView : Grid
         if (response.Content.Headers.ContentLength > MaximumBytes) throw new InvalidDataException("Preview exceeds the 4 MB limit.");
         using var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
         using var buffer = new MemoryStream();
-        var bytesBuffer = new byte[8192];
+        var chunk = new byte[8192];
         int count;
         // Client.Timeout ends with the headers; a body that stops arriving is cancelled here, as that timeout is.
         using var stalled = new CancellationTokenSource(Client.Timeout);
-        while ((count = await stream.ReadAsync(bytesBuffer, stalled.Token)) > 0)
+        while ((count = await stream.ReadAsync(chunk, stalled.Token)) > 0)
         {
             stalled.CancelAfter(Client.Timeout);
             if (buffer.Length > MaximumBytes - count) throw new InvalidDataException("Preview exceeds the 4 MB limit.");
-            buffer.Write(bytesBuffer, 0, count);
+            buffer.Write(chunk, 0, count);
         }
         bytes = buffer.ToArray();
         var decoded = Decode(bytes);

@@ -211,16 +211,16 @@ internal static class EmojiPicker
                 () => ToggleCategory(category), expanded[category]);
             if (expanded[category])
             {
-                for (int item = 0; item < section.Count; item++)
-                    rows.Insert(index + 1 + item, section[item]);
+                for (int offset = 0; offset < section.Count; offset++)
+                    rows.Insert(index + 1 + offset, section[offset]);
             }
             else
             {
                 // Keep the stable header row and remove only that section.
-                for (int item = 0;
-                     item < section.Count && index + 1 < rows.Count
+                for (int offset = 0;
+                     offset < section.Count && index + 1 < rows.Count
                      && rows[index + 1].Header == null;
-                     item++)
+                     offset++)
                     rows.RemoveAt(index + 1);
             }
         }
@@ -230,11 +230,11 @@ internal static class EmojiPicker
             var values = new List<EmojiPickerRow>();
             foreach (var category in Categories)
             {
-                if (!sectionRows.TryGetValue(category, out var emoji)) continue;
+                if (!sectionRows.TryGetValue(category, out var section)) continue;
                 values.Add(new EmojiPickerRow(
                     category, Array.Empty<EmojiChoice>(), null,
                     () => ToggleCategory(category), expanded[category]));
-                if (expanded[category]) values.AddRange(emoji);
+                if (expanded[category]) values.AddRange(section);
             }
             ReplaceRows(values);
         }

@@ -133,7 +133,7 @@ internal sealed partial class EmojiTextBlock : TextBlock
 
     public EmojiTextBlock() => TextWrapping = TextWrapping.Wrap;
 
-    private static void Changed(DependencyObject source, DependencyPropertyChangedEventArgs a) => ((EmojiTextBlock)source).Render();
+    private static void Changed(DependencyObject source, DependencyPropertyChangedEventArgs e) => ((EmojiTextBlock)source).Render();
 
     private void Render()
     {

@@ -33,11 +33,11 @@ public partial class HostRoomWindow : Window
 
         // Move the unchanged password field into a small two-column row without copying
         // its secret, then reveal the remove choice only for an existing password.
-        Grid dialog = (Grid)PasswordBox.Parent;
+        Grid layout = (Grid)PasswordBox.Parent;
         var passwordRow = new Grid();
         passwordRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         passwordRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        dialog.Children.Remove(PasswordBox);
+        layout.Children.Remove(PasswordBox);
         PasswordBox.ClearValue(Grid.RowProperty);
         PasswordBox.ClearValue(Grid.ColumnProperty);
         PasswordBox.Margin = new Thickness(0, 5, 8, 5);
@@ -49,7 +49,7 @@ public partial class HostRoomWindow : Window
         }
         Grid.SetRow(passwordRow, 3);
         Grid.SetColumn(passwordRow, 1);
-        dialog.Children.Add(passwordRow);
+        layout.Children.Add(passwordRow);
     }
 
     private void Host_Click(object sender, RoutedEventArgs e)

@@ -90,7 +90,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void HostRoomButton_Click(object sender, RoutedEventArgs e)
+    private async void RoomCardHost_Click(object sender, RoutedEventArgs e)
     {
         if (_settings.EnableSounds)
             SoundService.PlayEffect("click", _settings.MasterVolume);
@@ -151,7 +151,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void Room_Action_Click(object sender, RoutedEventArgs e)
+    private async void RoomCardJoin_Click(object sender, RoutedEventArgs e)
     {
         if (_settings.EnableSounds)
             SoundService.PlayEffect("click", _settings.MasterVolume);

@@ -78,53 +78,53 @@ public partial class MainWindow
     /// As an async void handler it must catch its own errors; only the profile branch does.
     /// </summary>
     async void PlayerMenuItem_Click(object sender, RoutedEventArgs e) {
-        PlayerItem? p=ContextPlayer(sender); if(p==null)return;
+        PlayerItem? player=ContextPlayer(sender); if(player==null)return;
         string? action=(sender as MenuItem)?.Tag?.ToString();
         if(action=="profile") {
             try {
-                var query=_api.PeerAuth(); query["target_client_id"]=p.ClientId;
+                var query=_api.PeerAuth(); query["target_client_id"]=player.ClientId;
                 using JsonDocument doc=await _api.GetAsync("social_get_profile", query, _lifetime.Token);
                 // A missing "profile" property throws and is shown by SetError.
-                new UserProfileWindow(_settings, p, doc.RootElement.GetProperty("profile")) { Owner = this }.Show();
+                new UserProfileWindow(_settings, player, doc.RootElement.GetProperty("profile")) { Owner = this }.Show();
             }
             catch(Exception ex) { SetError(ex.Message); }
             return;
         }
         // Every action except profile is ignored for the user's own entry.
-        if(p.ClientId==_settings.ClientId)return;
-        if(action=="message") PrivateMessageWindows.Open(_settings, p.ClientId, p.EffectiveName, p.AvatarUrl, true);
-        else if(action=="friend") await SocialPostAsync("social_send_friend_request", new Dictionary<string,string>{["target"]=p.ClientId}, "Friend request sent.");
+        if(player.ClientId==_settings.ClientId)return;
+        if(action=="message") PrivateMessageWindows.Open(_settings, player.ClientId, player.EffectiveName, player.AvatarUrl, true);
+        else if(action=="friend") await SocialPostAsync("social_send_friend_request", new Dictionary<string,string>{["target"]=player.ClientId}, "Friend request sent.");
         else if(action=="remove_friend") {
-            if(AppDialog.Show(this, "Remove "+p.EffectiveName+" from your friends?", "Friends", MessageBoxButton.YesNo, MessageBoxImage.Question)==MessageBoxResult.Yes)
-                await SocialPostAsync("social_remove_friend", new Dictionary<string,string>{["target_client_id"]=p.ClientId}, "Friend removed.");
+            if(AppDialog.Show(this, "Remove "+player.EffectiveName+" from your friends?", "Friends", MessageBoxButton.YesNo, MessageBoxImage.Question)==MessageBoxResult.Yes)
+                await SocialPostAsync("social_remove_friend", new Dictionary<string,string>{["target_client_id"]=player.ClientId}, "Friend removed.");
         }
         else if(action=="invite") {
             // Invites need an open room that this client hosts.
             if(!_roomOpen || !_roomHost) { StatusText.Text="Host a room before inviting a player."; return; }
-            await SocialPostAsync("social_send_invite", new Dictionary<string,string>{["target_client_id"]=p.ClientId}, "Invitation to "+_activeRoomName+" sent.");
+            await SocialPostAsync("social_send_invite", new Dictionary<string,string>{["target_client_id"]=player.ClientId}, "Invitation to "+_activeRoomName+" sent.");
         }
         else if(action=="join") {
             // "Lobby" marks a player who is not in any room.
-            if(p.Room=="Lobby") { StatusText.Text="That player is not in a room."; return; }
-            await JoinRoomAsync(p.Room, false, "");
+            if(player.Room=="Lobby") { StatusText.Text="That player is not in a room."; return; }
+            await JoinRoomAsync(player.Room, false, "");
         }
         else if(action=="nickname") {
-            var dialog=new TextPromptDialog("Local Nickname", "Nickname for "+p.Username+" (clear to reset):", p.DisplayName, false) { Owner=this };
+            var dialog=new TextPromptDialog("Local Nickname", "Nickname for "+player.Username+" (clear to reset):", player.DisplayName, false) { Owner=this };
             if(dialog.ShowDialog()!=true)return;
             // An empty value removes the nickname, and any other value replaces it.
-            if(dialog.Value.Length==0)_settings.LocalNicknames.Remove(p.ClientId); else _settings.LocalNicknames[p.ClientId]=dialog.Value;
+            if(dialog.Value.Length==0)_settings.LocalNicknames.Remove(player.ClientId); else _settings.LocalNicknames[player.ClientId]=dialog.Value;
             // Settings are saved first, then a forced poll.
             _settings.Save(); await PollAsync(true);
         }
         else if(action=="block") {
-            if(AppDialog.Show(this, "Block "+p.EffectiveName+"? Messages and social requests will be hidden both ways.", "Block Player", MessageBoxButton.YesNo, MessageBoxImage.Warning)==MessageBoxResult.Yes)
-                await SocialPostAsync("social_block", new Dictionary<string,string>{["target_client_id"]=p.ClientId}, "Player blocked.");
+            if(AppDialog.Show(this, "Block "+player.EffectiveName+"? Messages and social requests will be hidden both ways.", "Block Player", MessageBoxButton.YesNo, MessageBoxImage.Warning)==MessageBoxResult.Yes)
+                await SocialPostAsync("social_block", new Dictionary<string,string>{["target_client_id"]=player.ClientId}, "Player blocked.");
         }
         else if(action=="report") {
             var dialog=new TextPromptDialog("Report Player", "Describe the problem. This report is sent to the service administrator:", "", true) { Owner=this };
             // Cancelling the dialog sends nothing.
             if(dialog.ShowDialog()!=true)return;
-            await SocialPostAsync("social_report", new Dictionary<string,string>{["target_client_id"]=p.ClientId, ["reason"]=dialog.Value}, "Report sent.");
+            await SocialPostAsync("social_report", new Dictionary<string,string>{["target_client_id"]=player.ClientId, ["reason"]=dialog.Value}, "Report sent.");
         }
     }
 }

@@ -215,7 +215,7 @@ public partial class MainWindow : Window
         var followBottom = !_hasNewerGeneralHistory && ChatScroll.ShouldFollowNewContent(ShoutboxList);
         // The anchor is captured before any pruning or trimming so the reader's position can be
         // put back afterwards.
-        var preserveViewport = followBottom ? null : ChatScroll.CaptureAnchor(ShoutboxList);
+        var anchor = followBottom ? null : ChatScroll.CaptureAnchor(ShoutboxList);
         var removedHistory = false;
         // Snapshot taken before a revision reset zeroes _lastMessageId. It decides both "first
         // load" and "newer than before" below.
@@ -331,7 +331,7 @@ public partial class MainWindow : Window
         // Pruning or trimming may shift the list. Restore the reader's visible anchor
         // instead of leaving the viewport over empty space.
         if (removedHistory && !revisionReset && !followBottom)
-            ChatScroll.RestoreAnchor(ShoutboxList, preserveViewport);
+            ChatScroll.RestoreAnchor(ShoutboxList, anchor);
         // A first load or a followed view jumps to the bottom. Otherwise unread rows from others
         // raise the button, so a followed view never shows the badge.
         if (added && (previousLast == 0 || followBottom) && _state.Shoutbox.Count > 0)
@@ -413,7 +413,7 @@ public partial class MainWindow : Window
                 return;
             // The anchor is captured before inserting, so the appended rows do not move what the
             // reader sees.
-            var preserveViewport = ChatScroll.CaptureAnchor(ShoutboxList);
+            var anchor = ChatScroll.CaptureAnchor(ShoutboxList);
             if (root.TryGetProperty("messages", out var messages))
                 foreach (var message in messages.EnumerateArray())
                 {
@@ -442,7 +442,7 @@ public partial class MainWindow : Window
             // the latest known message.
             _hasNewerGeneralHistory = (root.TryGetProperty("has_more", out var more) && more.ValueKind == JsonValueKind.True) ||
                                       (forwardCursor > 0 && _newestLoadedMessageId < _lastMessageId);
-            ChatScroll.RestoreAnchor(ShoutboxList, preserveViewport);
+            ChatScroll.RestoreAnchor(ShoutboxList, anchor);
             // Another page is chained only when this one moved the cursor and the reader is still
             // near the bottom; an empty page cannot loop.
             continueAtBottom = _hasNewerGeneralHistory && _newestLoadedMessageId > previousCursor &&

@@ -10,8 +10,8 @@ namespace FenvaTra;
 public sealed class PendingAttachmentView : Border
 {
     readonly Image _image;
-    readonly TextBlock _audio, _name;
-    readonly LoadingSpinner _upload;
+    readonly TextBlock _audioIcon, _name;
+    readonly LoadingSpinner _uploadSpinner;
     readonly Button _retry;
     int _previewRevision;
     public event EventHandler Removed, RetryRequested;
@@ -32,11 +32,11 @@ public sealed class PendingAttachmentView : Border
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         var media = new Grid { Width = 52, Height = 52, Margin = new Thickness(0, 0, 9, 0) };
         _image = new Image { Width = 52, Height = 52, Stretch = Stretch.Uniform };
-        _audio = new TextBlock { Text = "♫", FontSize = 28, Foreground = new SolidColorBrush(Color.FromRgb(90, 175, 106)), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
-        _upload = new LoadingSpinner { Width = 24, Height = 24, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
+        _audioIcon = new TextBlock { Text = "♫", FontSize = 28, Foreground = new SolidColorBrush(Color.FromRgb(90, 175, 106)), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
+        _uploadSpinner = new LoadingSpinner { Width = 24, Height = 24, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
         media.Children.Add(_image);
-        media.Children.Add(_audio);
-        media.Children.Add(_upload);
+        media.Children.Add(_audioIcon);
+        media.Children.Add(_uploadSpinner);
         _name = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
         _retry = new Button { Content = "Retry", ToolTip = "Retry this attachment upload", Height = 28, Margin = new Thickness(8, 0, 0, 0), Visibility = Visibility.Collapsed };
         _retry.Click += (_, _) => RetryRequested?.Invoke(this, EventArgs.Empty);
@@ -58,7 +58,7 @@ public sealed class PendingAttachmentView : Border
         var audio = ChatAttachment.IsAudio(path);
         _image.Source = null;
         _image.Visibility = audio ? Visibility.Collapsed : Visibility.Visible;
-        _audio.Visibility = audio ? Visibility.Visible : Visibility.Collapsed;
+        _audioIcon.Visibility = audio ? Visibility.Visible : Visibility.Collapsed;
         _fileName = System.IO.Path.GetFileName(path);
         _name.Text = _fileName;
         ToolTip = _fileName;
@@ -76,9 +76,9 @@ public sealed class PendingAttachmentView : Border
 
     public void SetUploading(bool uploading)
     {
-        _upload.Visibility = uploading ? Visibility.Visible : Visibility.Collapsed;
+        _uploadSpinner.Visibility = uploading ? Visibility.Visible : Visibility.Collapsed;
         _image.Opacity = uploading ? .35 : 1;
-        _audio.Opacity = uploading ? .35 : 1;
+        _audioIcon.Opacity = uploading ? .35 : 1;
         if (uploading) { _name.Text = "Uploading " + _fileName + "…"; _retry.Visibility = Visibility.Collapsed; }
         else if (_retry.Visibility != Visibility.Visible) _name.Text = _fileName;
     }
@@ -88,7 +88,7 @@ public sealed class PendingAttachmentView : Border
     public void Clear()
     {
         _previewRevision++;
-        _upload.Visibility = Visibility.Collapsed;
+        _uploadSpinner.Visibility = Visibility.Collapsed;
         _retry.Visibility = Visibility.Collapsed;
         _image.Source = null;
         _name.Text = "";

@@ -146,11 +146,11 @@ public sealed class ProfileEditorDialog : Window
         }
         pictureButton.Click += (_, _) => ChooseImage(false);
         bannerButton.Click += (_, _) => ChooseImage(true);
-        var consentRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(2,7,0,12) };
+        var uploadStatusRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(2,7,0,12) };
         _uploadSpinner = new LoadingSpinner { Width = 16, Height = 16, Margin = new Thickness(0,0,7,0), Visibility = Visibility.Collapsed };
         _uploadStatus = new TextBlock { Foreground = (Brush)Application.Current.FindResource("MutedBrush"), VerticalAlignment = System.Windows.VerticalAlignment.Center };
-        consentRow.Children.Add(_uploadSpinner); consentRow.Children.Add(_uploadStatus);
-        fields.Children.Add(consentRow);
+        uploadStatusRow.Children.Add(_uploadSpinner); uploadStatusRow.Children.Add(_uploadStatus);
+        fields.Children.Add(uploadStatusRow);
         _sidebarBannerConsent = new CheckBox { Content = "Show my profile banner in player lists", IsChecked = settings.ShowMyBannerInSidebar, Margin = new Thickness(2,0,0,12) };
         fields.Children.Add(_sidebarBannerConsent);
         var grid = new Grid(); grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(130) }); grid.ColumnDefinitions.Add(new ColumnDefinition());

@@ -79,10 +79,10 @@ internal static class RuntimeVerification
                 string key = Convert.ToHexString(SHA256.HashData(
                     System.Text.Encoding.UTF8.GetBytes(source.AbsoluteUri))).ToLowerInvariant();
                 File.WriteAllBytes(Path.Combine(directory, key + ".bin"), item.File);
-                Stopwatch firstBind = Stopwatch.StartNew();
+                Stopwatch bindTimer = Stopwatch.StartNew();
                 AnimatedMedia.WarmAsync(source.AbsoluteUri, item.Decode).GetAwaiter().GetResult();
-                long firstBindMilliseconds = firstBind.ElapsedMilliseconds;
-                firstBind.Restart();
+                long firstBindMilliseconds = bindTimer.ElapsedMilliseconds;
+                bindTimer.Restart();
                 AnimatedMedia presentation = new()
                 {
                     DecodePixelWidth = item.Decode,
@@ -94,7 +94,7 @@ internal static class RuntimeVerification
                 {
                     type = item.Kind,
                     first_bind_ms = firstBindMilliseconds,
-                    bind_ms = firstBind.ElapsedMilliseconds,
+                    bind_ms = bindTimer.ElapsedMilliseconds,
                     pixel_width = bitmap.PixelWidth,
                     pixel_height = bitmap.PixelHeight,
                 });
@@ -109,20 +109,20 @@ internal static class RuntimeVerification
             report["ico_dimensions"] = decoder.Frames.Select(frame =>
                 $"{frame.PixelWidth}x{frame.PixelHeight}").Distinct().ToArray();
             icon.Stream.Dispose();
-            var covertWindow = new Window
+            var probeWindow = new Window
             {
                 ShowInTaskbar = true,
                 Icon = BitmapFrame.Create(new Uri(
                     "pack://application:,,,/FenvaTra;component/Assets/mech_commander_gold.ico"))
             };
-            ShellIdentity.Attach(covertWindow, true);
-            var shell = ShellIdentity.Inspect(covertWindow);
-            report["window_app_id"] = shell.Item1;
-            report["native_large_icon"] = shell.Item2;
-            report["native_small_icon"] = shell.Item3;
-            covertWindow.Close();
-            if (shell.Item1 != "MechCommanderOnline.Launcher" ||
-                !shell.Item2 || !shell.Item3)
+            ShellIdentity.Attach(probeWindow, true);
+            var shell = ShellIdentity.Inspect(probeWindow);
+            report["window_app_id"] = shell.AppId;
+            report["native_large_icon"] = shell.BigIcon;
+            report["native_small_icon"] = shell.SmallIcon;
+            probeWindow.Close();
+            if (shell.AppId != "MechCommanderOnline.Launcher" ||
+                !shell.BigIcon || !shell.SmallIcon)
                 throw new InvalidDataException("Native window shell identity was incomplete.");
             passed = true;
         }

@@ -270,17 +270,17 @@ namespace FenvaTra
                 return;
             try
             {
-                var p = _api.PeerAuth();
-                p["username"] = _settings.Username;
-                p["status"] = _settings.PresenceStatus;
-                p["stream_url"] = _settings.StreamUrl;
-                p["away_message"] = _settings.AwayMessage;
-                p["birthday"] = _settings.Birthday;
-                p["direct_messages"] = Policy(_settings.DirectMessagesPolicy);
-                p["room_invites"] = Policy(_settings.RoomInvitesPolicy);
-                p["friend_requests"] = Policy(_settings.FriendRequestsPolicy);
-                p["room_visibility"] = Policy(_settings.RoomVisibility);
-                using var _ = await _api.PostAsync("social_update_profile", p);
+                var form = _api.PeerAuth();
+                form["username"] = _settings.Username;
+                form["status"] = _settings.PresenceStatus;
+                form["stream_url"] = _settings.StreamUrl;
+                form["away_message"] = _settings.AwayMessage;
+                form["birthday"] = _settings.Birthday;
+                form["direct_messages"] = Policy(_settings.DirectMessagesPolicy);
+                form["room_invites"] = Policy(_settings.RoomInvitesPolicy);
+                form["friend_requests"] = Policy(_settings.FriendRequestsPolicy);
+                form["room_visibility"] = Policy(_settings.RoomVisibility);
+                using var _ = await _api.PostAsync("social_update_profile", form);
                 _syncedPolicies = PolicySignature();
             }
             catch (ApiException ex) when (ex.Message.Contains("Unknown action", StringComparison.OrdinalIgnoreCase))

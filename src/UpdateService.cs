@@ -36,8 +36,8 @@ internal static class UpdateService
 
     public static async Task<UpdateManifest?> CheckAsync(LauncherSettings settings, CancellationToken token = default)
     {
-        var base_ = new Uri(settings.ApiUrl);
-        var builder = new UriBuilder(new Uri(base_, "update.json"))
+        var apiBase = new Uri(settings.ApiUrl);
+        var builder = new UriBuilder(new Uri(apiBase, "update.json"))
         {
             Query = $"t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}"
         };
