@@ -427,9 +427,7 @@ public sealed partial class AnimatedMedia : Image
                         MediaCacheTransaction.ReplaceFileFromTemporary(bytes, path,
                             commitPath, transactionId);
                 }
-                string directory = CacheDirectoryFor(uri);
-                long budget = CacheBudgetFor(uri);
-                TrimDiskCache(directory, budget);
+                TrimDiskCache(CacheDirectoryFor(uri), CacheBudgetFor(uri));
             }).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)

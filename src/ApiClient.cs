@@ -408,8 +408,7 @@ public sealed class ApiClient : IDisposable
         if (!_settings.ApiUrl.EndsWith("chat_api.php", StringComparison.OrdinalIgnoreCase))
             return new Uri(new Uri(_settings.ApiUrl), fileName).ToString();
         const string tail = "chat_api.php";
-        var endpoint = _settings.ApiUrl;
-        return endpoint[..^tail.Length] + fileName;
+        return _settings.ApiUrl[..^tail.Length] + fileName;
     }
     private static string Text(JsonElement element, string name, string fallback = "")
     {

@@ -276,8 +276,7 @@ internal static class ChatScroll
                 }
             }
         }
-        double next = Math.Clamp(scroll.VerticalOffset - step, 0, scroll.ScrollableHeight);
-        scroll.ScrollToVerticalOffset(next);
+        scroll.ScrollToVerticalOffset(Math.Clamp(scroll.VerticalOffset - step, 0, scroll.ScrollableHeight));
         return true;
     }
 

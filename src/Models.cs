@@ -24,8 +24,8 @@ public sealed class PlayerItem : ObservableModel
     private string _awayMessage = "";
     private string _avatarUrl = "";
     private string _bannerUrl = "";
-    private double _bannerPositionX = 0.500000000000000;
-    private double _bannerPositionY = 0.500000000000000;
+    private double _bannerPositionX = 0.5;
+    private double _bannerPositionY = 0.5;
     private double _bannerZoom = 1;
     private bool _sidebarBannerEnabled = true;
     private bool _showBanner = true;
@@ -69,8 +69,7 @@ public sealed class PlayerItem : ObservableModel
         get => _pingMs;
         set
         {
-            var incoming = Math.Max(0, value);
-            if (!Set(ref _pingMs, incoming, nameof(PingMs), nameof(PingText))) return;
+            if (!Set(ref _pingMs, Math.Max(0, value), nameof(PingMs), nameof(PingText))) return;
 
             // Signal hysteresis: a one-bar change within 15 ms of the crossing is ignored.
             // Larger jumps always apply.
@@ -313,7 +312,7 @@ internal static class PilotPortraits
     public static readonly Brush ModeratorBrush = FrozenBrush(255, 195, 0);
 
     public static Brush FrozenBrush(byte red, byte green, byte blue) =>
-        FrozenBrush((byte)255, red, green, blue);
+        FrozenBrush(255, red, green, blue);
     public static Brush FrozenBrush(byte alpha, byte red, byte green, byte blue)
     {
         var brush = new SolidColorBrush(Color.FromArgb(alpha, red, green, blue));

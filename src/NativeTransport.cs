@@ -49,8 +49,7 @@ public sealed class NativeTransport : IDisposable
     }
     private void OnStatus(TransportState state, nint message, nint userData)
     {
-        var text = Marshal.PtrToStringUTF8(message);
-        StatusChanged?.Invoke(state, text ?? "");
+        StatusChanged?.Invoke(state, Marshal.PtrToStringUTF8(message) ?? "");
     }
     public void Dispose()
     {

@@ -34,7 +34,7 @@ public static class VoiceAudio
     public static double ValidateWave(byte[] wave)
     {
         if (wave.Length < 44 + SampleRate || wave.Length > MaximumFileBytes || !wave.AsSpan(0, 4).SequenceEqual("RIFF"u8) || !wave.AsSpan(8, 8).SequenceEqual("WAVEfmt "u8) || !wave.AsSpan(36, 4).SequenceEqual("data"u8) || BinaryPrimitives.ReadInt32LittleEndian(wave.AsSpan(4)) != wave.Length - 8 || BinaryPrimitives.ReadInt32LittleEndian(wave.AsSpan(16)) != 16 || BinaryPrimitives.ReadInt16LittleEndian(wave.AsSpan(20)) != 1 || BinaryPrimitives.ReadInt16LittleEndian(wave.AsSpan(22)) != 1 || BinaryPrimitives.ReadInt32LittleEndian(wave.AsSpan(24)) != SampleRate || BinaryPrimitives.ReadInt32LittleEndian(wave.AsSpan(28)) != SampleRate * 2 || BinaryPrimitives.ReadInt16LittleEndian(wave.AsSpan(32)) != 2 || BinaryPrimitives.ReadInt16LittleEndian(wave.AsSpan(34)) != 16 || BinaryPrimitives.ReadInt32LittleEndian(wave.AsSpan(40)) != wave.Length - 44 || (wave.Length - 44) % 2 != 0) throw new InvalidDataException("Unsupported or damaged voice message.");
-        return (wave.Length - 44) / 32000.0;
+        return (wave.Length - 44) / (SampleRate * 2.0);
     }
     public static async Task<byte[]> DownloadAsync(string url, CancellationToken token)
     {

@@ -162,7 +162,7 @@ public sealed class VoiceRecorderOverlay : UserControl, IDisposable
             _input = new WaveInEvent
             {
                 DeviceNumber = VoiceAudio.ResolveDevice(_settings.VoiceInputDevice),
-                WaveFormat = new WaveFormat(16000, 16, 1),
+                WaveFormat = new WaveFormat(VoiceAudio.SampleRate, 16, 1),
                 BufferMilliseconds = 100
             };
             _input.DataAvailable += DataAvailable;
@@ -206,10 +206,10 @@ public sealed class VoiceRecorderOverlay : UserControl, IDisposable
         lock (_gate)
         {
             if (_disposed) return;
-            var count = (int)Math.Min(e.BytesRecorded, 1920000 - _pcm.Length);
+            var count = (int)Math.Min(e.BytesRecorded, VoiceAudio.MaximumPcmBytes - _pcm.Length);
             count -= count % 2;
             _pcm.Write(e.Buffer, 0, count);
-            stop = _pcm.Length >= 1920000;
+            stop = _pcm.Length >= VoiceAudio.MaximumPcmBytes;
         }
         if (stop)
             Dispatcher.BeginInvoke(new Action(StopRecording));
@@ -243,9 +243,9 @@ public sealed class VoiceRecorderOverlay : UserControl, IDisposable
     {
         double seconds;
         lock (_gate)
-            seconds = _pcm.Length / 32000.0;
+            seconds = _pcm.Length / (VoiceAudio.SampleRate * 2.0);
         _timestamp.Text = $"{TimeSpan.FromSeconds(seconds):mm\\:ss} / 01:00";
-        _ring.Progress = Math.Clamp(seconds / 60.0, 0, 1);
+        _ring.Progress = Math.Clamp(seconds / VoiceAudio.MaximumSeconds, 0, 1);
     }
 
     private void ResetRecording()
