@@ -1,23 +1,5 @@
-using System;
-using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
-using Microsoft.Win32;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Numerics;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Text;
 using System.Text.Json;
-using System.Threading;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using FormsOpenFileDialog = System.Windows.Forms.OpenFileDialog;
-using FormsDialogResult = System.Windows.Forms.DialogResult;
 
 namespace FenvaTra;
 
